@@ -7,8 +7,7 @@ namespace ZalroTra.GuiTest.GUI
     using System.Windows.Media.Imaging;
     using System.Runtime.InteropServices;
     using ZalroTra.GuiTest.Model;
-    using ZalroTra.GuiTest.GUI.Controls;
-    using ZalroTra.GuiTest.Processes;
+    using ZalroTra.GuiTest.Model.Machine;
 
     /// <summary>
     /// Interaction logic for PageProductSummary.xaml

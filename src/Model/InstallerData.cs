@@ -434,6 +434,7 @@ namespace ZalroTra.GuiTest.Model
             else if (e.PropertyName == nameof(LoginData.CompanyTypeStr)) OnPropertyChanged(nameof(CompanyTypeStr));
             else if (e.PropertyName == nameof(LoginData.Email)) OnPropertyChanged(nameof(Email));
             else if (e.PropertyName == nameof(LoginData.Loc)) OnLocChanged();
+            else if (e.PropertyName == nameof(LoginData.AvailableProducts)) OnPropertyChanged(nameof(AvailableProducts));
             else if (e.PropertyName == nameof(LoginData.IsDemoversion))
               { 
                 OnPropertyChanged(nameof(IsDemoversion));

@@ -6,7 +6,6 @@ using ZalroTra.GuiTest.Model.Machine;
 using System.Windows.Media;
 using ZalroTra.GuiTest.Model.User;
 using ZalroTra.GuiTest.Model.Offline;
-using ZalroTra.GuiTest.Model.Globalization;
 
 namespace ZalroTra.GuiTest.Model
 {
