@@ -315,27 +315,40 @@ namespace ZalroTra.GuiTest
 
 		/// <summary>
 		/// Runs once. It waits for the manifest and service-version tasks started in the
-		/// constructor and then publishes AvailableProducts. In offline mode those tasks are null,
-		/// so awaiting them throws. The CNV manifest is fetched and used only for GEO5. TRUSS4
-		/// offers only 2025. Any other product throws.
+		/// constructor and then publishes AvailableProducts. In offline mode no download task
+		/// exists: both manifests come from the package, which is the one product published. The
+		/// CNV manifest is fetched and used only for GEO5. TRUSS4 offers only 2025. Any other
+		/// product throws.
 		/// </summary>
 		internal async Task FinishLoading()
 		{
 			if (isFinishedLoading) return;
 
-			if (Product_2025_ProductManifest == null) Product_2025_ProductManifest = await Product_2025_ProductsManifestOnlineTask;
-			if (Product_2026_ProductManifest == null) Product_2026_ProductManifest = await Product_2026_ProductsManifestOnlineTask;
-			if (MainProduct == ProductGroup.GEO5)
+			if (Offline != null)
 			{
-				if (Product_CNV_ProductManifest == null) Product_CNV_ProductManifest = await Product_CNV_ProductsManifestOnlineTask;
+				Support_ProductManifest = Offline.SuppportManifest;
 			}
-			if (Support_ProductManifest == null) Support_ProductManifest = await Support_ProductsManifestOnlineTask;
+			else
+			{
+				if (Product_2025_ProductManifest == null) Product_2025_ProductManifest = await Product_2025_ProductsManifestOnlineTask;
+				if (Product_2026_ProductManifest == null) Product_2026_ProductManifest = await Product_2026_ProductsManifestOnlineTask;
+				if (MainProduct == ProductGroup.GEO5)
+				{
+					if (Product_CNV_ProductManifest == null) Product_CNV_ProductManifest = await Product_CNV_ProductsManifestOnlineTask;
+				}
+				if (Support_ProductManifest == null) Support_ProductManifest = await Support_ProductsManifestOnlineTask;
+			}
 			// A null version from the service becomes "", so the value is not awaited a second
 			// time.
 			if (ElvaRioSvcVersion == null) { var v = await ElvaRioSvcVersionTask; ElvaRioSvcVersion = v ?? ""; }
 
 			var ap = new List<ProductInfo>();
-			switch (MainProduct)
+			if (Offline != null)
+			{
+				var def = Offline.ProductDefinition;
+				ap.Add(new ProductInfo(MainProduct, def.Name, def.Version, def.DisplayName, Offline.ProductManifest, null));
+			}
+			else switch (MainProduct)
 			{
 				case ProductGroup.GEO5:
 					ap.Add(new ProductInfo(MainProduct, "GEO5", 2025, "GEO5 2025", Product_2025_ProductManifest, null));

@@ -1455,7 +1455,8 @@ namespace ZalroTra.GuiTest.Model
             // Product version selection
             OnPropertyChanged(nameof(IsOffline));
             if (IsOffline) {
-                SelectedProduct = ProductEditionItem.CreateOffline(LoginData.Offline, SelectedAppLanguage.Id);
+                LoginData.AvailableProducts[0].ProductEdition = ProductEditionItem.CreateOffline(LoginData.Offline, SelectedAppLanguage.Id);
+                CurrentProduct = LoginData.AvailableProducts[0];
             } else {
                 if (!LoginData.IsDemoversion)
                 {
@@ -1615,7 +1616,7 @@ namespace ZalroTra.GuiTest.Model
                     using (var msFile = new MemoryStream()) { 
                         var result = await file.DownloadGzToStream(client, msFile, curtotal);
                         if (result) { 
-                            offline.AddFile(file, msFile);
+                            await offline.AddFile(file, msFile);
                         } else {
                             InstallResult = RESULT_OFFLINE_ERROR;
                             break;
