@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using ZalroTra.GuiTest.GUI;
 using ZalroTra.GuiTest.Model;
+using ZalroTra.GuiTest.Model.Machine;
 using ZalroTra.GuiTest.Model.Offline;
 using ZalroTra.GuiTest.Util;
 
@@ -33,6 +34,12 @@ namespace ZalroTra.GuiTest
 			if( args.Length == 4 && args[0] == "/FLS_INSTALL" )
 			{
 				Shutdown( InstallerData.ServiceInstallClient( args[1], args[2], args[3] ) );
+				return;
+			}
+			// StartServiceUninstall starts it elevated in the same way to remove the service.
+			if( args.Length == 3 && args[0] == "/FLS_REMOVE" )
+			{
+				Shutdown( ElvaRioLicService.DoRemoveService( args[1], args[2] ) );
 				return;
 			}
 

@@ -684,10 +684,20 @@ namespace ZalroTra.GuiTest.Model
             await PerformInstall(files, cnvFiles, proxFiles, productManifest);
         }
 
+        /// <summary>
+        /// A running product holds the named mutex. One that exists but may not be opened by this
+        /// user exists all the same.
+        /// </summary>
         bool MutexExists(string name)
         {
             if (string.IsNullOrEmpty(name)) return false;
-            return false;
+            try {
+                if (!System.Threading.Mutex.TryOpenExisting(name, out var mutex)) return false;
+                mutex.Dispose();
+                return true;
+            } catch (UnauthorizedAccessException) {
+                return true;
+            }
         }
 
         /// <summary>
@@ -710,8 +720,8 @@ namespace ZalroTra.GuiTest.Model
             });
             string mutexname =  "Fine.ProductInstance.GEO5.v2025";
             UserCanceled = false;
-            // MutexExists always returns false here, so the wait loop for a running product
-            // instance is never entered.
+            // While a running product instance holds the mutex, the message view waits until
+            // it is closed or the user cancels.
             if (MutexExists(mutexname)) {
                 CanCancel = true;
                 CurrentViewId = VIEW_MESSAGE_DLG;
@@ -1166,11 +1176,44 @@ namespace ZalroTra.GuiTest.Model
             CurrentViewId = VIEW_RESULT_INFO;
         }
 
+        /// <summary>
+        /// A copy of this executable, started elevated with /FLS_REMOVE, removes the service and
+        /// reports success with exit code 1. The paths are the ones PerformServiceInstall uses,
+        /// for when the registered service executable cannot be found.
+        /// </summary>
         internal async void StartServiceUninstall()
         {
             CurrentProgressValue = 0;
             InstallResult = RESULT_SERVICE_SUCCESS;
             ProgressMode = PROGRESS_SERVICE;
+            CurrentViewId = VIEW_PROGRESS_INFO;
+
+            var ftr = new UserSelectedFeatures(null);
+            ftr.ForceProgramSelected("LicenseService");
+            string srvitemName = LoginData.Support_ProductManifest.GetInstallFiles(
+                ftr, SelectedProduct.UserFeatures.UserSelectedArchitecture, null, SelectedAppLanguage).LastOrDefault()?.Name ?? ElvaRioLicService.ServiceName;
+            string srvSource = Path.Combine(MachineInfo.Instance.UserInstallPath, "Common", srvitemName);
+            string srvTarget = Path.Combine(MachineInfo.Instance.LicenseInstallPath, Path.ChangeExtension(srvitemName, ".exe"));
+            int exitCode = -1000;
+            using (var p = new System.Diagnostics.Process()) {
+                p.StartInfo.FileName = Environment.GetCommandLineArgs()[0];
+                p.StartInfo.Arguments = $"/FLS_REMOVE \"{srvSource}\" \"{srvTarget}\"";
+                p.StartInfo.Verb = "runas";
+                p.StartInfo.UseShellExecute = true;
+                p.StartInfo.CreateNoWindow = true;
+                p.StartInfo.ErrorDialog = false;
+                p.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                try {
+                    p.Start();
+                    await Task.Run(() => p.WaitForExit());
+                    exitCode = p.ExitCode;
+                } catch (Exception) {
+                }
+            }
+
+            await LoginData.TestElvaRioServiceVersion();
+            UpdateNeedsServiceUpdate();
+            InstallResult = (exitCode == 1) ? RESULT_SERVICE_SUCCESS : RESULT_SERVICE_ERROR;
             CurrentViewId = VIEW_RESULT_INFO;
         }
 
