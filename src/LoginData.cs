@@ -416,7 +416,7 @@ namespace ZalroTra.GuiTest
 		/// </summary>
 		private static async Task<string> DoRequest(string url, string method, byte[] dataBytes, string auth)
 		{
-			WebRequest wr = WebRequest.Create(url);
+			WebRequest wr = WebRequest.Create(WebUtil.ToServerUrl(url));
 			HttpWebRequest hwr = wr as HttpWebRequest;
 			hwr.Method = method;
             // Sends the body at once, without waiting for a 100-Continue reply.

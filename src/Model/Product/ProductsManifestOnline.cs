@@ -97,7 +97,7 @@ namespace ZalroTra.GuiTest.Model.Product
                         throw new Exception("Product not suported");
                 }
 
-                Uri uri = new Uri(url);
+                Uri uri = new Uri(WebUtil.ToServerUrl(url));
                 await Task.Delay(10);
                 Stream srs = await client.OpenReadTaskAsync(uri);
                 string res;
@@ -131,7 +131,7 @@ namespace ZalroTra.GuiTest.Model.Product
 
         internal Uri GetFileURL(string hash)
         {
-            return new Uri(CloudSourcePath, hash);
+            return new Uri(WebUtil.ToServerUrl(new Uri(CloudSourcePath, hash).AbsoluteUri));
         }
     }
 }
