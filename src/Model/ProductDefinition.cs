@@ -339,8 +339,8 @@ namespace ZalroTra.GuiTest.Model
         }
 
         /// <summary>
-        /// Returns the Id when no name exists for the language. LocalizedNames must be set first,
-        /// because it starts out null.
+        /// Falls back to the English name, and to the Id when neither exists, as the constructor of
+        /// ProductDefinition does. LocalizedNames must be set first, because it starts out null.
         /// </summary>
         internal string GetLocalizedName (string lang)
         {
@@ -348,7 +348,7 @@ namespace ZalroTra.GuiTest.Model
             {
                 return name;
             }
-            else if (LocalizedNames.TryGetValue(lang, out string name255))
+            else if (LocalizedNames.TryGetValue("EN", out string name255))
             {
                 return name255;
             }
