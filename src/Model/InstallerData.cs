@@ -1177,6 +1177,23 @@ namespace ZalroTra.GuiTest.Model
         }
 
         /// <summary>
+        /// This executable, to be started elevated and hidden as the licence-service helper that
+        /// the arguments name.
+        /// </summary>
+        private static System.Diagnostics.Process CreateElevatedHelper(string arguments)
+        {
+            System.Diagnostics.Process p = new System.Diagnostics.Process();
+            p.StartInfo.FileName = Environment.GetCommandLineArgs()[0];
+            p.StartInfo.Arguments = arguments;
+            p.StartInfo.Verb = "runas";
+            p.StartInfo.UseShellExecute = true;
+            p.StartInfo.CreateNoWindow = true;
+            p.StartInfo.ErrorDialog = false;
+            p.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+            return p;
+        }
+
+        /// <summary>
         /// A copy of this executable, started elevated with /FLS_REMOVE, removes the service and
         /// reports success with exit code 1. The paths are the ones PerformServiceInstall uses,
         /// for when the registered service executable cannot be found.
@@ -1195,14 +1212,7 @@ namespace ZalroTra.GuiTest.Model
             string srvSource = Path.Combine(MachineInfo.Instance.UserInstallPath, "Common", srvitemName);
             string srvTarget = Path.Combine(MachineInfo.Instance.LicenseInstallPath, Path.ChangeExtension(srvitemName, ".exe"));
             int exitCode = -1000;
-            using (var p = new System.Diagnostics.Process()) {
-                p.StartInfo.FileName = Environment.GetCommandLineArgs()[0];
-                p.StartInfo.Arguments = $"/FLS_REMOVE \"{srvSource}\" \"{srvTarget}\"";
-                p.StartInfo.Verb = "runas";
-                p.StartInfo.UseShellExecute = true;
-                p.StartInfo.CreateNoWindow = true;
-                p.StartInfo.ErrorDialog = false;
-                p.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+            using (var p = CreateElevatedHelper($"/FLS_REMOVE \"{srvSource}\" \"{srvTarget}\"")) {
                 try {
                     p.Start();
                     await Task.Run(() => p.WaitForExit());
@@ -1236,17 +1246,9 @@ namespace ZalroTra.GuiTest.Model
             var pipeServer = new System.IO.Pipes.NamedPipeServerStream($"Brirazo_{g}", System.IO.Pipes.PipeDirection.InOut);
             var pipe = new StreamString(pipeServer);
 
-            string exePath = Environment.GetCommandLineArgs()[0];
             string userFolder = Path.Combine(MachineInfo.Instance.UserInstallPath, "Common");
             string machFolder = MachineInfo.Instance.LicenseInstallPath;
-            System.Diagnostics.Process p = new System.Diagnostics.Process();
-            p.StartInfo.FileName = exePath;
-            p.StartInfo.Arguments = $"/FLS_INSTALL \"{g}\" \"{userFolder}\" \"{machFolder}\"";
-            p.StartInfo.Verb = "runas";
-            p.StartInfo.UseShellExecute = true;
-            p.StartInfo.CreateNoWindow = true;
-            p.StartInfo.ErrorDialog = false;
-            p.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+            System.Diagnostics.Process p = CreateElevatedHelper($"/FLS_INSTALL \"{g}\" \"{userFolder}\" \"{machFolder}\"");
             bool result = false; 
             int? exitCode= null;
 
