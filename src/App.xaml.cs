@@ -67,12 +67,20 @@ namespace ZalroTra.GuiTest
 			installerData.SetMainWindow( mainWindow );
 			mainWindow.Closed += ( s, a ) => Shutdown();
 			var loginWindow = new LoginWindow { DataContext = loginData };
+			// The uninstall entry's "-remove NAME YEAR": InstallerData's own handler, added first,
+			// has selected that product by the time this one runs.
+			bool remove = args.Contains( "-remove" );
 			loginData.LoginStateChanged += ( s, a ) =>
 			{
 				if( loginData.IsLoggedIn )
 				{
 					loginWindow.Hide();
 					mainWindow.Show();
+					if( remove )
+					{
+						remove = false;
+						installerData.StartUninstall();
+					}
 				}
 				else
 				{

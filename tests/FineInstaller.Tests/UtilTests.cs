@@ -1,6 +1,7 @@
 using System.IO;
 using System.Threading.Tasks;
 using Xunit;
+using ZalroTra.GuiTest.Model.Product;
 using ZalroTra.GuiTest.Util;
 
 namespace FineInstaller.Tests
@@ -19,6 +20,18 @@ namespace FineInstaller.Tests
             Assert.Equal(0, VersionTools.CompareVersionStr("3.2", "3.2.0"));
             Assert.True(VersionTools.CompareVersionStr("", "0.0.1") < 0);
             Assert.True(VersionTools.CompareVersionStr("0.0.1", null) > 0);
+        }
+
+        /// <summary>
+        /// UserSelectedFeatures keeps its default architecture when the stored one parses to None
+        /// (it does not load under Mono: its ProductDefinition field is WPF-bound). An unreadable
+        /// value must be that None, or GetInstallFiles matches no file set and an install becomes
+        /// a removal.
+        /// </summary>
+        [Fact]
+        public void UnreadableArchitectureParsesToNone()
+        {
+            Assert.Equal(ProductArchitecture.None, ProductArchitectureHelper.ParseProductArchitecture("Arm"));
         }
 
         /// <summary>

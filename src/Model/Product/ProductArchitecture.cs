@@ -1,13 +1,13 @@
 namespace ZalroTra.GuiTest.Model.Product
 {
     /// <summary>
-    /// Architecture of a manifest's file set. Unknown is what an unreadable value parses to; None
-    /// means no choice was stored.
+    /// Architecture of a manifest's file set. Unknown, also named None, is what an unreadable or
+    /// missing value parses to.
     /// </summary>
     public enum ProductArchitecture
     {
         Unknown,
-        None,
+        None = Unknown,
         X86,
         X64
     }
