@@ -26,19 +26,31 @@ namespace VendorServer
         private readonly Dictionary<string, byte[]> packedFiles = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         private readonly string payloadFolder;
 
+        /// <param name="serverUrl">The stand-in's own URL, the ServerUrl of the installer copies it serves</param>
         /// <param name="installerVersion">DorreNia's version: the installer updates itself only
         /// when it is above the installer's own file version.</param>
-        internal DownloadServer(string baseFolder, string installerVersion)
+        internal DownloadServer(string baseFolder, string serverUrl, string installerVersion)
         {
             payloadFolder = Path.Combine(baseFolder, "payload");
             string tigrisFolder = Path.Combine(baseFolder, "tigris");
+
+            // DorreNia and FineInstaller are the built installer beside this program, each with its
+            // config pointing at this stand-in; the licence service and manager are the vendor's
+            // own programs and stay placeholders.
+            byte[] installer = File.ReadAllBytes(Path.Combine(baseFolder, "FineInstaller.exe"));
+            var config = XDocument.Load(Path.Combine(baseFolder, "FineInstaller.exe.config"));
+            config.Root.Element("appSettings").Elements("add").Single(e => (string)e.Attribute("key") == "ServerUrl").SetAttributeValue("value", serverUrl);
+            byte[] installerConfig = Encoding.UTF8.GetBytes(config.ToString());
 
             var support = new ManifestBuilder("Support", "Support-1");
             foreach (string program in new[] { "DorreNia", "FineInstaller", "FineLicenseManager", "LicenseService" })
             {
                 string version = program == "DorreNia" ? installerVersion : program == "LicenseService" ? LicenseServiceVersion : "1.0.0.0";
-                int id = support.AddFile(program + ".exe", File.ReadAllBytes(Path.Combine(payloadFolder, "Support", program + ".exe")));
-                support.AddProgram(program, version, id);
+                string exe = program + ".exe";
+                int[] ids = program == "DorreNia" || program == "FineInstaller"
+                    ? new[] { support.AddFile(exe, installer), support.AddFile(exe + ".config", installerConfig) }
+                    : new[] { support.AddFile(exe, File.ReadAllBytes(Path.Combine(payloadFolder, "Support", exe))) };
+                support.AddProgram(program, version, ids);
             }
             Publish("Support/Support.productxml", support, false);
 
@@ -80,7 +92,7 @@ namespace VendorServer
             {
                 string name = program + suffix;
                 int id = builder.AddFile(name + ".exe", Encoding.UTF8.GetBytes($"{template} {name} {year}\n"));
-                builder.AddProgram(name, $"{year}.1", id, program.ToLowerInvariant());
+                builder.AddProgram(name, $"{year}.1", new[] { id }, program.ToLowerInvariant());
             }
             string help = File.ReadAllText(Path.Combine(payloadFolder, "help.txt"));
             foreach (string locale in new[] { "EN", "CS" })
@@ -141,7 +153,7 @@ namespace VendorServer
                 return id;
             }
 
-            internal void AddProgram(string name, string version, int fileId, string extension = null)
+            internal void AddProgram(string name, string version, int[] fileIds, string extension = null)
             {
                 var program = new XElement("Program", new XAttribute("Name", name), new XAttribute("MainFile", name + ".exe"));
                 if (extension != null)
@@ -149,19 +161,19 @@ namespace VendorServer
                     program.Add(new XElement("Association", new XAttribute("Ext", extension), new XAttribute("Desc", name + " file"),
                         new XElement("Loc", new XAttribute("Id", "cs"), new XAttribute("Desc", "Soubor " + name))));
                 }
-                program.Add(FileSets(fileId, new XAttribute("Version", version)));
+                program.Add(FileSets(fileIds, new XAttribute("Version", version)));
                 Document.Root.Add(program);
             }
 
             internal void AddLocale(string name, int fileId)
             {
-                Document.Root.Add(new XElement("Locale", new XAttribute("Name", name), FileSets(fileId)));
+                Document.Root.Add(new XElement("Locale", new XAttribute("Name", name), FileSets(new[] { fileId })));
             }
 
-            private static object[] FileSets(int fileId, params object[] attributes)
+            private static object[] FileSets(int[] fileIds, params object[] attributes)
             {
                 return new[] { "X64", "X86" }
-                    .Select(a => new XElement("Files", new XAttribute("Architecture", a), attributes, new XElement("File", new XAttribute("Id", fileId))))
+                    .Select(a => new XElement("Files", new XAttribute("Architecture", a), attributes, fileIds.Select(id => new XElement("File", new XAttribute("Id", id)))))
                     .ToArray<object>();
             }
         }

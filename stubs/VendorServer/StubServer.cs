@@ -18,7 +18,7 @@ namespace VendorServer
         /// <param name="installerVersion">DorreNia's version in the Support manifest</param>
         public StubServer(string url, int servicePort, string installerVersion)
         {
-            downloads = new DownloadServer(AppDomain.CurrentDomain.BaseDirectory, installerVersion);
+            downloads = new DownloadServer(AppDomain.CurrentDomain.BaseDirectory, url, installerVersion);
             this.servicePort = servicePort;
             listener.Prefixes.Add(url.EndsWith("/") ? url : url + "/");
             listener.Prefixes.Add($"http://localhost:{servicePort}/");

@@ -15,7 +15,7 @@ namespace FineInstaller.Tests
 {
     /// <summary>
     /// GetInstallFiles does not load under Mono (its body names ProductDefinition, a WPF-bound
-    /// class), so the file is built from the manifest's own Files entry, as its constructor does.
+    /// class), so files are built from the manifest's own Files entries, as its constructor does.
     /// </summary>
     [Collection("VendorServer")]
     public class ProductFileOnlineTests : IDisposable
@@ -35,15 +35,20 @@ namespace FineInstaller.Tests
             Directory.Delete(folder, true);
         }
 
-        private static async Task<ProductFileOnline> FirstFileOf(ProductGroup group, int year)
+        internal static ProductFileOnline[] FilesOf(ProductsManifestOnline manifest)
         {
-            var manifest = await ProductsManifestOnline.CreateFromOnline(group, year);
-            var entry = XDocument.Parse(Encoding.UTF8.GetString(manifest.XDocBin)).Root.Element("Files").Elements("File").First();
-            return new ProductFileOnline(manifest, entry.Attribute("Name").Value, entry.Attribute("Hash").Value,
-                int.Parse(entry.Attribute("Size").Value), int.Parse(entry.Attribute("Id").Value));
+            return XDocument.Parse(Encoding.UTF8.GetString(manifest.XDocBin)).Root.Element("Files").Elements("File")
+                .Select(entry => new ProductFileOnline(manifest, entry.Attribute("Name").Value, entry.Attribute("Hash").Value,
+                    int.Parse(entry.Attribute("Size").Value), int.Parse(entry.Attribute("Id").Value)))
+                .ToArray();
         }
 
-        private static string Sha256(byte[] data)
+        private static async Task<ProductFileOnline> FirstFileOf(ProductGroup group, int year)
+        {
+            return FilesOf(await ProductsManifestOnline.CreateFromOnline(group, year))[0];
+        }
+
+        internal static string Sha256(byte[] data)
         {
             using (var sha = SHA256.Create())
             {
