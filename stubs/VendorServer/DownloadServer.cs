@@ -1,6 +1,6 @@
 // Stand-in for the vendor's two download servers (manifests and product files). It builds the
-// manifests at start from payload/ and the tigris program lists: every size and SHA-256 hash is
-// computed from the bytes it serves.
+// manifests at start from payload/, the built installer beside it and the tigris program lists:
+// every size and SHA-256 hash is computed from the bytes it serves.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -113,7 +113,7 @@ namespace VendorServer
             }
         }
 
-        internal static byte[] Gzip(byte[] data)
+        private static byte[] Gzip(byte[] data)
         {
             using (var ms = new MemoryStream())
             {
