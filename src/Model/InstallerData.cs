@@ -665,23 +665,33 @@ namespace ZalroTra.GuiTest.Model
         /// <summary>
         /// Passes empty lists for all file sets. PerformInstall then downloads nothing and deletes
         /// the installation. cnvFiles is non-null only when a conversion program is present, so its
-        /// folders are handled too.
+        /// folders are handled too. async void: as in StartInstall, everything is wrapped and a
+        /// failure ends on the result view.
         /// </summary>
         internal async void StartUninstall()
         {
-            CurrentProgressValue = 0;
-            InstallResult = RESULT_SUCCESS;
-            ProgressMode = PROGRESS_REMOVE;
-            CurrentViewId = VIEW_PROGRESS_INFO;
+            try
+            {
+                CurrentProgressValue = 0;
+                InstallResult = RESULT_SUCCESS;
+                ProgressMode = PROGRESS_REMOVE;
+                CurrentViewId = VIEW_PROGRESS_INFO;
 
-            var productManifest = CurrentProduct.ProductManifest;
-            var prodDef = Product_ProductDefinition;
-            List<ProductFileBase> files = new List<ProductFileBase>();
-            // The same empty list stands for all three sets. Only whether cnvFiles is null matters
-            // here.
-            List<ProductFileBase> cnvFiles = CurrentProduct.HasCNV ? files : null;
-            List<ProductFileBase> proxFiles = files;
-            await PerformInstall(files, cnvFiles, proxFiles, productManifest);
+                var productManifest = CurrentProduct.ProductManifest;
+                var prodDef = Product_ProductDefinition;
+                List<ProductFileBase> files = new List<ProductFileBase>();
+                // The same empty list stands for all three sets. Only whether cnvFiles is null matters
+                // here.
+                List<ProductFileBase> cnvFiles = CurrentProduct.HasCNV ? files : null;
+                List<ProductFileBase> proxFiles = files;
+                await PerformInstall(files, cnvFiles, proxFiles, productManifest);
+            }
+            catch (Exception ex)
+            {
+                InstallResult = RESULT_ERROR;
+                CurrentViewId = VIEW_RESULT_INFO;
+                MessageBox.Show("Instalace kriticky selhala \n\n" + ex.ToString());
+            }
         }
 
         /// <summary>
@@ -953,28 +963,32 @@ namespace ZalroTra.GuiTest.Model
                 InstallResult = RESULT_CANCELED;
             }
             if (!UserCanceled) {
-                // Writes the per-user Add/Remove Programs entry. The uninstall command is only set
-                // when the installer executable was installed in this run.
+                // Writes the per-user Add/Remove Programs entry; uninstall deletes it. The uninstall
+                // command is only set when the installer executable was installed in this run.
                 string keyName = $"Fine.{SelectedProduct.ProductGroup}.{SelectedProduct.ProductVersion}";
                 string iconFile = null;
                 if (productIconsFile != null) {
                     iconFile = Path.Combine(finalTargetFolder, productIconsFile.Name);
                 }
                 using (var mainKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", true)) {
-                    using (RegistryKey key = mainKey.CreateSubKey(keyName, true)) {
-                        if (!string.IsNullOrEmpty(iconFile)) {
-                            key.SetValue("DisplayIcon", iconFile);
+                    if (productFiles.Count == 0) {
+                        mainKey.DeleteSubKeyTree(keyName, false);
+                    } else {
+                        using (RegistryKey key = mainKey.CreateSubKey(keyName, true)) {
+                            if (!string.IsNullOrEmpty(iconFile)) {
+                                key.SetValue("DisplayIcon", iconFile);
+                            }
+                            key.SetValue("DisplayName", SelectedProduct.DisplayName);
+                            key.SetValue("DisplayVersion", $"{SelectedProduct.ProductVersion}");
+                            key.SetValue("HelpLink", "http://www.vendor.example/help/");
+                            key.SetValue("InstallLocation", productFolder);
+                            key.SetValue("Publisher", "Example Software Ltd.");
+                            if (!string.IsNullOrEmpty(fineInstallerPath)) {
+                                key.SetValue("UninstallString", $"\"{fineInstallerPath}\" -remove {SelectedProduct.ProductName} {SelectedProduct.ProductVersion}");
+                            }
+                            key.SetValue("UrlInfoAbout", "http://www.vendor.example/");
+                            key.SetValue("UrlUpdateInfo", "http://www.vendor.example/update/");
                         }
-                        key.SetValue("DisplayName", SelectedProduct.DisplayName);
-                        key.SetValue("DisplayVersion", $"{SelectedProduct.ProductVersion}");
-                        key.SetValue("HelpLink", "http://www.vendor.example/help/");
-                        key.SetValue("InstallLocation", productFolder);
-                        key.SetValue("Publisher", "Example Software Ltd.");
-                        if (!string.IsNullOrEmpty(fineInstallerPath)) {
-                            key.SetValue("UninstallString", $"\"{fineInstallerPath}\" -remove {SelectedProduct.ProductName} {SelectedProduct.ProductVersion}");
-                        }
-                        key.SetValue("UrlInfoAbout", "http://www.vendor.example/");
-                        key.SetValue("UrlUpdateInfo", "http://www.vendor.example/update/");
                     }
                 }
             }
@@ -1352,6 +1366,10 @@ namespace ZalroTra.GuiTest.Model
                         result = false;
                     }
                 } else {
+                    // The helper has started; it is told to exit once it has connected, unless it
+                    // ended first.
+                    var tPipeConnect = pipeServer.WaitForConnectionAsync();
+                    while (!tPipeConnect.IsCompleted && !p.HasExited) await Task.Delay(100);
                     await pipe.WriteStringAsync("exit");
                 }
 
@@ -1360,6 +1378,7 @@ namespace ZalroTra.GuiTest.Model
 
             } finally {
                 p.Dispose();
+                pipeServer.Dispose();
             }
 
             // Success needs both exit code 1 and a service that answers with a version. Otherwise
@@ -1378,7 +1397,7 @@ namespace ZalroTra.GuiTest.Model
         /// Entry point of the elevated helper. It reads commands until "run" completes, "exit"
         /// arrives, or the pipe gives an empty string. Return codes: 1 success, -2 empty command,
         /// -3 source outside sourcePath, -4 target outside targetPath, -7 service never answered,
-        /// -1 exception.
+        /// DoInstallService's negative code when the install fails, -1 exception.
         /// </summary>
         internal static int ServiceInstallClient(string pipeGuid, string sourcePath, string targetPath) {
             var pipeClient = new System.IO.Pipes.NamedPipeClientStream(".", $"Brirazo_{pipeGuid}", System.IO.Pipes.PipeDirection.InOut);
@@ -1414,6 +1433,7 @@ namespace ZalroTra.GuiTest.Model
                             }
                             return -7;
                         }
+                        return res;
                     } else if (cmd == "exit") {
                         MessageBox.Show("exit");
                         return 0;
