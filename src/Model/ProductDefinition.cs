@@ -91,7 +91,8 @@ namespace ZalroTra.GuiTest.Model
             }
             else
             {
-                TigrisDoc = XDocument.Load(System.Windows.Application.GetResourceStream(new Uri(tigrisDefPath + fileName, UriKind.Relative)).Stream);
+                using (var tigrisStream = System.Windows.Application.GetResourceStream(new Uri(tigrisDefPath + fileName, UriKind.Relative)).Stream)
+                    TigrisDoc = XDocument.Load(tigrisStream);
             }
 
 

@@ -210,14 +210,14 @@ namespace ZalroTra.GuiTest.Model.Machine
 			ServiceControllerStatus status = ServiceControllerStatus.Stopped;
 			try
 			{
-				var serviceController = new ServiceController(ServiceName);
+				using var serviceController = new ServiceController(ServiceName);
 				// Reading Status throws when the service does not exist, which jumps to the outer
 				// catch and returns -5.
 				status = serviceController.Status; //Service exists?
 				uninstallRequired = true;
-				// This condition is always true, so Stop is attempted in every state and a failed
-				// stop is ignored.
-				if (status != ServiceControllerStatus.Stopped || status != ServiceControllerStatus.StopPending)
+				// Stop is attempted unless the service is already stopped or stopping; a failed stop
+				// is ignored.
+				if (status != ServiceControllerStatus.Stopped && status != ServiceControllerStatus.StopPending)
 					try
 					{
 						//Stop service
@@ -389,8 +389,8 @@ namespace ZalroTra.GuiTest.Model.Machine
             //start service
             try
             {
-                var service = new ServiceController(ServiceName);
-                service.Start();
+                using (var service = new ServiceController(ServiceName))
+                    service.Start();
 
 
                 return 1;

@@ -133,7 +133,7 @@ namespace ZalroTra.GuiTest.Model.Machine {
 
                     if (tline.StartsWith("[", System.StringComparison.Ordinal)) {
                         // Same as the loader: a header without ']' throws here, which drops to the
-                        // catch below and rewrites the file with only the new section.
+                        // catch below and leaves the file as it is.
                         currentSection = tline.Substring(1, tline.IndexOf(']') - 1);
                         isProjectSection = string.Equals(currentSection, "Project", System.StringComparison.OrdinalIgnoreCase);
                         if (isProjectSection) {
@@ -173,11 +173,13 @@ namespace ZalroTra.GuiTest.Model.Machine {
                 }
 
             }
-            catch {
-                // Any read failure, not only a missing file, replaces the whole content with a
-                // fresh [Project] section, so other sections of an unreadable file are lost on
-                // write.
+            catch (System.Exception e) when (e is FileNotFoundException || e is DirectoryNotFoundException) {
+                // Only a missing file starts from a fresh [Project] section.
                 lines = newSectionLines;
+            }
+            catch {
+                // Any other read or parse failure keeps the file, and its other sections, as it is.
+                return false;
             }
             
             try {

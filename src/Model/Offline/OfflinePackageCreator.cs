@@ -240,7 +240,8 @@ internal class OfflinePackageCreator : IDisposable
 
         //write end
         PackageLength += 16;
-        byte[] l = BitConverter.GetBytes((int)PackageLength);
+        // The end record holds an Int32: a longer package throws instead of wrapping.
+        byte[] l = BitConverter.GetBytes(checked((int)PackageLength));
         Stream.Write(l, 0, l.Length);
 
         byte[] b = Encoding.ASCII.GetBytes("OfflinePack1");

@@ -38,7 +38,7 @@ namespace ZalroTra.GuiTest.Model.Product
                 {
                     curpos = curOld;
                     if (doCancel)
-                        return false;
+                        break;
                     sha.Initialize();
                     trgStream.Seek(trgStartPos, SeekOrigin.Begin);
                     using (Stream srcStream = await client.OpenReadTaskAsync(srcUrl))
@@ -87,7 +87,7 @@ namespace ZalroTra.GuiTest.Model.Product
                 {
                     curpos = curOld;
                     if (doCancel)
-                        return false;
+                        break;
                     sha.Initialize();
                     trgStream.Seek(trgStartPos, SeekOrigin.Begin);
                     using (Stream srcStream = await client.OpenReadTaskAsync(srcUrl))
