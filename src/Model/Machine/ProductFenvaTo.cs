@@ -174,7 +174,7 @@ namespace ZalroTra.GuiTest.Model.Machine {
 
             }
             catch (System.Exception e) when (e is FileNotFoundException || e is DirectoryNotFoundException) {
-                // Only a missing file starts from a fresh [Project] section.
+                // Only a missing file or folder starts from a fresh [Project] section.
                 lines = newSectionLines;
             }
             catch {
